@@ -442,11 +442,11 @@ public sealed class DownloadsTelemetryService
         }
 
         var payload = JsonSerializer.SerializeToElement(new IpGeoPendingRecord(
-            ClientIp: clientIp,
-            IsPending: true,
-            CountryIso: null,
-            GeoSource: "pending",
-            ResolvedUtc: null), _json);
+            ip: clientIp,
+            pending: true,
+            countryIso2: null,
+            source: "pending",
+            resolvedUtc: null), _json);
 
         await col.InsertAsync(docId, payload, cancellationToken).ConfigureAwait(false);
     }

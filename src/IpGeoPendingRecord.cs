@@ -3,4 +3,4 @@ namespace VelteLio.Host;
 /// <summary>
 /// Holds one IP's country result; pending marks an IP still awaiting resolution.
 /// </summary>
-internal sealed record IpGeoPendingRecord(string ip, bool pending, string countryIso2, string source, DateTime? resolvedUtc);
+internal sealed record IpGeoPendingRecord(string ip, bool pending, string? countryIso2, string source, DateTime? resolvedUtc);

@@ -342,15 +342,15 @@ public partial class Program
                     {
                         await tele.RecordDownloadOutcomeAsync(
                             fileKey,
-                            sendFinished ? DownloadOutcome.AbortedAfterSend : DownloadOutcome.CancelledSend,
+                            sendFinished ? DownloadOutcome.NearlyDone : DownloadOutcome.ClientAborted,
                             CancellationToken.None).ConfigureAwait(false);
                         throw;
                     }
 
                     // The send can finish while the client has already gone; that is recorded as
-                    // aborted, not completed.
+                    // nearly done, not completed.
                     DownloadOutcome outcome = ctx.RequestAborted.IsCancellationRequested
-                        ? DownloadOutcome.AbortedAfterSend
+                        ? DownloadOutcome.NearlyDone
                         : DownloadOutcome.Completed;
                     await tele.RecordDownloadOutcomeAsync(fileKey, outcome, CancellationToken.None).ConfigureAwait(false);
                 }

@@ -2,9 +2,9 @@ namespace VelteLio.Host;
 
 public sealed class StubGeoIpLookup : IGeoIpLookup
 {
-    public Task<(string? CountryIso, string GeoSource)> TryResolveCountryAsync(string ip, CancellationToken cancellationToken)
+    public Task<(string countryIso2, string source)> TryResolveCountryAsync(string ip, CancellationToken cancellationToken)
     {
         // Every IP resolves to "ZZ" with source "stub".
-        return Task.FromResult<(string?, string)>(("ZZ", "stub"));
+        return Task.FromResult<(string, string)>(("ZZ", "stub"));
     }
 }
