@@ -63,7 +63,7 @@ public sealed class DownloadsOptions
     public string[]? TrustedProxyNetworks { get; set; }
 
     /// <summary>
-    /// Optional MaxMind MMDB path used by <see cref="GeoLite2GeoIpLookup"/> when wired.
+    /// Optional MaxMind MMDB path used by <see cref="MaxMindGeoIpLookup"/> when wired.
     /// </summary>
     public string? GeoLite2CountryDatabasePath { get; set; }
 
