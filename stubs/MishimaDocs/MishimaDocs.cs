@@ -95,15 +95,7 @@ internal sealed class MishimaDatabase : IMishimaAsyncDatabase
         using JsonDocument entry = JsonDocument.Parse(line);
         JsonElement root = entry.RootElement;
         var col = (MishimaCollection)GetAsyncCollection(root.GetProperty("c").GetString()!);
-        string id = root.GetProperty("id").GetString()!;
-        if (root.TryGetProperty("doc", out JsonElement doc))
-        {
-            col.Docs[id] = doc.Clone();
-        }
-        else
-        {
-            _ = col.Docs.TryRemove(id, out _);
-        }
+        col.Apply(root.GetProperty("id").GetString()!, root.TryGetProperty("doc", out JsonElement doc) ? doc : null);
     }
 
     /// <summary>Runs the check, appends the log line (no doc: a delete), then applies the change.</summary>
@@ -117,14 +109,7 @@ internal sealed class MishimaDatabase : IMishimaAsyncDatabase
                 ? JsonSerializer.Serialize(new { c = col.Name, id, doc = d })
                 : JsonSerializer.Serialize(new { c = col.Name, id });
             await _files.AppendLineAsync(_path, line, cancellationToken).ConfigureAwait(false);
-            if (doc is { } put)
-            {
-                col.Docs[id] = put.Clone();
-            }
-            else
-            {
-                _ = col.Docs.TryRemove(id, out _);
-            }
+            col.Apply(id, doc);
         }
         finally
         {
@@ -172,6 +157,19 @@ internal sealed class MishimaCollection : IMishimaAsyncCollection
         _db.WriteAsync(this, id, null, () => RequireExisting(id), cancellationToken);
 
     public IEnumerable<string> EnumerateDocumentIds() => Docs.Keys.ToArray();
+
+    /// <summary>Puts the document in memory, or removes the id where there is none (a delete).</summary>
+    internal void Apply(string id, JsonElement? doc)
+    {
+        if (doc is { } put)
+        {
+            Docs[id] = put.Clone();
+        }
+        else
+        {
+            _ = Docs.TryRemove(id, out _);
+        }
+    }
 
     private void RequireExisting(string id)
     {
