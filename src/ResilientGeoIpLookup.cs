@@ -39,7 +39,8 @@ public sealed class ResilientGeoIpLookup : IGeoIpLookup
             NoteFailure();
             return ("ZZ", "timeout");
         }
-        catch (Exception)
+        // The caller's own cancellation is not a lookup failure: it goes back to the caller uncounted.
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             NoteFailure();
             return ("ZZ", "lookup_error");

@@ -41,6 +41,20 @@ public sealed class RuleTests
         Assert.Equal(2, inner.Calls);
     }
 
+    [Fact]
+    public async Task Resilient_lookup_hands_the_callers_cancellation_back_without_counting_a_failure()
+    {
+        var lookup = new ResilientGeoIpLookup(new HangingLookup(), Options.Create(new DownloadsOptions
+        {
+            GeoIpLookupTimeoutSeconds = 1,
+            GeoIpCircuitFailureThreshold = 1,
+        }));
+
+        using var caller = new CancellationTokenSource(TimeSpan.FromMilliseconds(50));
+        _ = await Assert.ThrowsAnyAsync<OperationCanceledException>(() => lookup.TryResolveCountryAsync("8.8.8.8", caller.Token));
+        Assert.Equal(("ZZ", "timeout"), await lookup.TryResolveCountryAsync("8.8.8.8", default));
+    }
+
     [Theory]
     [InlineData("10.1.2.3", "reserved")]
     [InlineData("fd12::1", "reserved")]
