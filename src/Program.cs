@@ -1,9 +1,4 @@
 using System.Globalization;
-using System.Security.Cryptography;
-using System.Text.Json;
-using MaxMind.GeoIP2;
-using Microsoft.AspNetCore.HttpOverrides;
-using Microsoft.AspNetCore.RateLimiting;
 using MishimaDocs;
 using MishimaDocs.IO;
 using VelteLio.Host;
