@@ -35,7 +35,7 @@ public sealed class DownloadsTelemetryService
         await _writeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var col = _db.GetAsyncCollection("file_download_counters");
+            var col = _db.GetAsyncCollection(DownloadsCollections.Counters);
             long completed = 0;
             long clientAborted = 0;
             long serverError = 0;
@@ -117,7 +117,7 @@ public sealed class DownloadsTelemetryService
         await _writeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var col = _db.GetAsyncCollection("file_download_counters");
+            var col = _db.GetAsyncCollection(DownloadsCollections.Counters);
             long completed = 0;
             long clientAborted = 0;
             long serverError = 0;
@@ -172,7 +172,7 @@ public sealed class DownloadsTelemetryService
             // The IP is hex-encoded into the id, so any address text, including IPv6 colons,
             // yields a safe document id.
             var ipDocId = IpDocumentId(clientIp);
-            var col = _db.GetAsyncCollection("download_404_rollups");
+            var col = _db.GetAsyncCollection(DownloadsCollections.Download404Rollups);
             var existing = col.TryGetById(ipDocId);
             long count = 0;
             if (existing is { } ex)
@@ -214,7 +214,7 @@ public sealed class DownloadsTelemetryService
         await _writeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var col = _db.GetAsyncCollection("list_query_events");
+            var col = _db.GetAsyncCollection(DownloadsCollections.ListQueries);
             var evt = JsonSerializer.SerializeToElement(new
             {
                 timestampUtc = DateTime.UtcNow,
@@ -228,7 +228,7 @@ public sealed class DownloadsTelemetryService
             await col.InsertNewAsync(evt, cancellationToken).ConfigureAwait(false);
 
             var rollupId = RollupId(clientIp, normalizedQuery);
-            var roll = _db.GetAsyncCollection("list_query_rollups");
+            var roll = _db.GetAsyncCollection(DownloadsCollections.Rollups);
             long hits = 0;
             var prev = roll.TryGetById(rollupId);
             if (prev is { } pr)
@@ -270,7 +270,7 @@ public sealed class DownloadsTelemetryService
     /// </summary>
     public bool TryIsBanned(string clientIp, out JsonElement banDoc)
     {
-        var col = _db.GetAsyncCollection("bans");
+        var col = _db.GetAsyncCollection(DownloadsCollections.Bans);
         var docId = IpDocumentId(clientIp);
         var hit = col.TryGetById(docId);
         if (hit is not { } doc)
@@ -304,7 +304,7 @@ public sealed class DownloadsTelemetryService
         await _writeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var col = _db.GetAsyncCollection("bans");
+            var col = _db.GetAsyncCollection(DownloadsCollections.Bans);
             var docId = IpDocumentId(clientIp);
             var payload = JsonSerializer.SerializeToElement(new
             {
@@ -341,7 +341,7 @@ public sealed class DownloadsTelemetryService
         await _writeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var geo = _db.GetAsyncCollection("ip_geo");
+            var geo = _db.GetAsyncCollection(DownloadsCollections.IpGeo);
             var processed = 0;
             foreach (var id in geo.EnumerateDocumentIds())
             {
@@ -396,7 +396,7 @@ public sealed class DownloadsTelemetryService
         await _writeGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var bans = _db.GetAsyncCollection("bans");
+            var bans = _db.GetAsyncCollection(DownloadsCollections.Bans);
             var now = DateTime.UtcNow;
             foreach (var id in bans.EnumerateDocumentIds())
             {
@@ -434,7 +434,7 @@ public sealed class DownloadsTelemetryService
     private async Task UpsertIpGeoPendingAsync(string clientIp, CancellationToken cancellationToken)
     {
         var docId = IpDocumentId(clientIp);
-        var col = _db.GetAsyncCollection("ip_geo");
+        var col = _db.GetAsyncCollection(DownloadsCollections.IpGeo);
         var existing = col.TryGetById(docId);
         if (existing is not null)
         {

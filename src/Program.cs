@@ -16,7 +16,7 @@ public partial class Program
         builder.WebHost.ConfigureKestrelForDownloads(builder.Configuration);
 
         _ = builder.Services.Configure<DownloadsOptions>(
-            builder.Configuration.GetSection("Downloads"));
+            builder.Configuration.GetSection(DownloadsOptions.SectionName));
 
         _ = builder.Services.AddSingleton<IMishimaDatabase>(static sp =>
         {
@@ -48,7 +48,7 @@ public partial class Program
         // Options are bound by hand here because IOptions is not available until the container is
         // built, and the choice of registration depends on whether the file exists.
         DownloadsOptions geoPickOpts = new();
-        builder.Configuration.GetSection("Downloads").Bind(geoPickOpts);
+        builder.Configuration.GetSection(DownloadsOptions.SectionName).Bind(geoPickOpts);
         string? geoPath = geoPickOpts.GeoLite2CountryDatabasePath;
         string geoFull = string.IsNullOrWhiteSpace(geoPath)
             ? string.Empty
@@ -123,7 +123,7 @@ public partial class Program
         if (!builder.Environment.IsEnvironment("Test"))
         {
             DownloadsOptions refreshOpt = new();
-            builder.Configuration.GetSection("Downloads").Bind(refreshOpt);
+            builder.Configuration.GetSection(DownloadsOptions.SectionName).Bind(refreshOpt);
             // A value of 0 or less turns off periodic catalog refresh; the startup refresh below
             // still runs.
             if (refreshOpt.CatalogRefreshIntervalMinutes > 0)
@@ -256,7 +256,7 @@ public partial class Program
                         TimeSpan banDuration = TimeSpan.FromHours(Math.Max(24, opt.BanDurationHours));
                         await tele.InsertBanAsync(
                                 ip,
-                                "empty_list_enumeration",
+                                BanReasonCodes.EmptyListEnumeration,
                                 new { window_min = opt.EmptyListHitsWindowMinutes },
                                 banDuration,
                                 ct)
@@ -302,7 +302,7 @@ public partial class Program
                         TimeSpan banDuration404 = TimeSpan.FromHours(Math.Max(24, opt.BanDurationHours));
                         await tele.InsertBanAsync(
                                 ip404,
-                                "download_not_found_enumeration",
+                                BanReasonCodes.DownloadNotFoundEnumeration,
                                 new { window_min = opt.NotFoundHitsWindowMinutes },
                                 banDuration404,
                                 ct)
