@@ -23,7 +23,7 @@ public static class AnalysisApiKeyAuth
 
         // The Bearer token is read only when X-Api-Key is missing or empty; if both are present,
         // the X-Api-Key value wins.
-        if ((string.IsNullOrEmpty(provided))
+        if (string.IsNullOrEmpty(provided)
             && request.Headers.TryGetValue("Authorization", out var auth)
             && AuthenticationHeaderValue.TryParse(auth.ToString(), out AuthenticationHeaderValue? ah)
             && ah is not null

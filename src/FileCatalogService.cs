@@ -25,9 +25,8 @@ public sealed class FileCatalogService
     public void Refresh()
     {
         var next = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
-        foreach (var rootRaw in _roots)
+        foreach (var root in _roots)
         {
-            var root = rootRaw;
             // Missing roots are created, so an empty folder yields an empty catalog instead of a
             // failure.
             Directory.CreateDirectory(root);

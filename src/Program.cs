@@ -241,11 +241,11 @@ public partial class Program
                     }
 
                     string ip = ClientIpResolver.GetClientIp(ctx);
-                    string request_id = System.Diagnostics.Activity.Current?.Id
+                    string requestId = System.Diagnostics.Activity.Current?.Id
                                         ?? Guid.NewGuid().ToString("N");
                     // At most 500 keys are returned; count reflects the capped list.
                     IReadOnlyList<string> keys = cat.ListKeysContaining(trimmed, 500);
-                    await tele.RecordListQueryAsync(ip, trimmed, keys.Count, request_id, ct)
+                    await tele.RecordListQueryAsync(ip, trimmed, keys.Count, requestId, ct)
                         .ConfigureAwait(false);
 
                     // Only empty results count toward a ban. The ban is written once the tracker

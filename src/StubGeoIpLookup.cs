@@ -5,6 +5,6 @@ public sealed class StubGeoIpLookup : IGeoIpLookup
     public Task<(string countryIso2, string source)> TryResolveCountryAsync(string ip, CancellationToken cancellationToken)
     {
         // Every IP resolves to "ZZ" with source "stub".
-        return Task.FromResult<(string, string)>(("ZZ", "stub"));
+        return Task.FromResult(("ZZ", "stub"));
     }
 }
